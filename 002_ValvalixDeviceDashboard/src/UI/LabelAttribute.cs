@@ -1,0 +1,19 @@
+using System;
+using UnityEngine;
+
+namespace Valvalix.DeviceDashboard.UI
+{
+    /// <summary>
+    /// Carries a display label for the field it marks.
+    /// </summary>
+    [AttributeUsage(AttributeTargets.Field)]
+    public class LabelAttribute : Attribute
+    {
+        public readonly string label;
+
+        public LabelAttribute(in string label)
+        {
+            this.label = label;
+        }
+    }
+}
