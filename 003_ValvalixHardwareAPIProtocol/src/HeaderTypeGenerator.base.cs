@@ -4,6 +4,9 @@ namespace Valvalix.HardwareAPI.Protocol
         : HeaderTypeGenerator<THeaderTypeProvider>
         where TParameters : struct
     {
+        protected TParameters m_Parameters;
+        protected abstract void AssertParametersValid(in TParameters parameters);
+
         /// <summary>
         /// Returns a reference so callers can change the stored parameters in place.
         /// </summary>

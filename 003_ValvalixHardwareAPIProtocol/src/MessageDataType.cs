@@ -23,7 +23,19 @@ namespace Valvalix.HardwareAPI.Protocol
 
         HANDEDNESS               = UINT_8 | MessageDataTypeFlags.ENUM,
 
-        UUID_128                 = MessageDataTypeGroup.UUID           | MessageDataTypeGroup.SIZE_128
+        UUID_128                 = MessageDataTypeGroup.UUID           | MessageDataTypeGroup.SIZE_128,
+
+        DATA_LENGTH_SPECIFIER    = MessageDataTypeFlags.DATA_LENGTH_SPECIFIER,
+        CLASS_MASK               = MessageDataTypeMask.FORMAT_CLASS,
+        CLASS_INT                = MessageDataTypeGroup.INTEGER
+    }
+
+    public static class MessageDataTypeExtensions
+    {
+        /// <summary>
+        /// The size bits in bytes; a variable-length type gives 0.
+        /// </summary>
+        public static uint ByteLength(this MessageDataType type) => ((uint)type & MessageDataTypeMask.FORMAT_SIZE) / 8;
     }
 
     public static class MessageDataTypeFlags

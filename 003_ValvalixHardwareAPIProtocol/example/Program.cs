@@ -1,0 +1,1 @@
+System.Console.WriteLine("usage: ProtocolExample <protocol.xml> <protocol.json>");

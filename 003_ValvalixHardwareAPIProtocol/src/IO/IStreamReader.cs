@@ -1,0 +1,9 @@
+using System.IO;
+
+namespace Valvalix.IO
+{
+    public interface IStreamReader<T>
+    {
+        T Read(in Stream stream);
+    }
+}
