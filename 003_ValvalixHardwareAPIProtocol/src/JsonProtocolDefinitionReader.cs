@@ -35,8 +35,8 @@ namespace Valvalix.HardwareAPI.Protocol
 			m_MessageArgs = new List<PayloadField>();
 			m_Tags = new Dictionary<(string, CommunicationType), Tag>();
 			m_HeaderTypes = new Dictionary<string, HeaderType>();
-			m_RequestTypes = new Dictionary<HeaderType[], MessageType>();
-			m_ResponseTypes = new Dictionary<HeaderType[], MessageType>();
+			m_RequestTypes = new Dictionary<HeaderType[], MessageType>(new HeaderTypeArrayComparer());
+			m_ResponseTypes = new Dictionary<HeaderType[], MessageType>(new HeaderTypeArrayComparer());
 		}
 
 		private PayloadField[] ReadMessageFields(JObject scopeJObject)

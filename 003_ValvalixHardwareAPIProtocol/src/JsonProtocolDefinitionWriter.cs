@@ -4,12 +4,13 @@ using System.IO;
 using System.Linq;
 using Valvalix.IO;
 using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 
 namespace Valvalix.HardwareAPI.Protocol
 {
 	/// <summary>
 	/// Empty collections and zero values are left out of the output rather than written as empty
-	/// properties.
+	/// properties, except the tags, headerTypes and responseTypes sections, which the reader needs.
 	/// </summary>
 	public class JsonProtocolDefinitionWriter : IProtocolDefinitionWriter, IStreamWriter<ProtocolDefinition>
 	{
@@ -36,7 +37,7 @@ namespace Valvalix.HardwareAPI.Protocol
 			jsonWriter.WriteValue(tag.name);
 
 			jsonWriter.WritePropertyName("type");
-			jsonWriter.WriteValue(tag.communicationType);
+			jsonWriter.WriteValue(tag.communicationType.ToString());
 
 			jsonWriter.WritePropertyName("buffer");
 			jsonWriter.WriteValue(tag.bufferLength);
@@ -66,30 +67,15 @@ namespace Valvalix.HardwareAPI.Protocol
 			// A pattern with no host message writes no send property.
 			if (usagePattern.hostMessageType != null)
 			{
-				jsonWriter.WritePropertyName("sendHeader");
-				jsonWriter.WriteValue(usagePattern.hostMessageType.headerType.name);
+				jsonWriter.WritePropertyName("sends");
+				new JArray(usagePattern.hostMessageType.GetFullHeaderTypeArray().Select(x => x.name)).WriteTo(jsonWriter);
 			}
 
 			if (usagePattern.deviceMessageTypes.Count > 0)
 			{
-				// A single receive is written as one header name, while several are written as an
-				// array.
-				if (usagePattern.deviceMessageTypes.Count > 1)
-				{
-					jsonWriter.WritePropertyName("receiveHeaders");
-
-					jsonWriter.WriteStartArray();
-
-					foreach (var deviceMessageType in usagePattern.deviceMessageTypes)
-						jsonWriter.WriteValue(deviceMessageType.headerType.name);
-
-					jsonWriter.WriteEndArray();
-				}
-				else
-				{
-					jsonWriter.WritePropertyName("receiveHeader");
-					jsonWriter.WriteValue(usagePattern.deviceMessageTypes[0].headerType.name);
-				}
+				// Each receive is written as its header path, an array of header names.
+				jsonWriter.WritePropertyName("receives");
+				new JArray(usagePattern.deviceMessageTypes.Select(m => new JArray(m.GetFullHeaderTypeArray().Select(x => x.name)))).WriteTo(jsonWriter);
 			}
 
 			WriteTags(jsonWriter, usagePattern.tags);
@@ -164,7 +150,7 @@ namespace Valvalix.HardwareAPI.Protocol
 				jsonWriter.WriteValue(messageType.padding);
 			}
 
-			if (messageType.payloadType.fields.Count > 0)
+			if (messageType.payloadType?.fields.Count > 0)
 				WriteFieldsArrayProperty(jsonWriter, messageType.payloadType.fields);
 
 			jsonWriter.WriteEndObject();
@@ -179,7 +165,7 @@ namespace Valvalix.HardwareAPI.Protocol
 					jsonWriter.WriteStartObject();
 
 					jsonWriter.WritePropertyName("header");
-					jsonWriter.WriteValue(messageTypeGroup.headerType);
+					jsonWriter.WriteValue(messageTypeGroup.headerType.name);
 
 					jsonWriter.WritePropertyName("elements");
 					jsonWriter.WriteStartArray();
@@ -203,7 +189,6 @@ namespace Valvalix.HardwareAPI.Protocol
 
 				jsonWriter.WriteStartObject();
 
-				if (protocol.tags.Count > 0)
 				{
 					jsonWriter.WritePropertyName("tags");
 					jsonWriter.WriteStartArray();
@@ -216,7 +201,6 @@ namespace Valvalix.HardwareAPI.Protocol
 					jsonWriter.WriteEndArray();
 				}
 
-				if (protocol.headerTypes.Count > 0)
 				{
 					jsonWriter.WritePropertyName("headerTypes");
 					jsonWriter.WriteStartArray();
@@ -243,7 +227,6 @@ namespace Valvalix.HardwareAPI.Protocol
 					jsonWriter.WriteEndArray();
 				}
 
-				if (protocol.deviceMessageTypes.Count > 0)
 				{
 					var messageTypeTree = new MessageTypeTree(protocol.deviceMessageTypes);
 

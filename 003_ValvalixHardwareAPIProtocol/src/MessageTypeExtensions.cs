@@ -10,7 +10,7 @@ namespace Valvalix.HardwareAPI.Protocol
         /// </summary>
         public static bool HasFields(this MessageType messageType, bool includeDiscard = false)
         {
-            foreach (var field in messageType.payloadType.fields)
+            foreach (var field in messageType.payloadType?.fields ?? default)
             {
                 if (includeDiscard || !field.discard)
                 {

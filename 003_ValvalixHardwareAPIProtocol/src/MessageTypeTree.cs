@@ -51,7 +51,7 @@ namespace Valvalix.HardwareAPI.Protocol
                     } else if (tree.qualifier is MessageType)
                     {
                         throw new Exception(
-                            $"Header type {string.Join("/", Enumerable.Range(0, Math.Max(0, j - 1)).Select(x => parentGroupList[x].headerType.name).Append($"[{parentGroupList[j].headerType.name}]"))} not available.");
+                            $"Header type {string.Join("/", Enumerable.Range(0, j).Select(x => parentGroupList[x].headerType.name).Append($"[{parentGroupList[j].headerType.name}]"))} not available.");
                     }
                     parentTree = tree;
                 }

@@ -83,7 +83,7 @@ namespace Valvalix.HardwareAPI.Protocol
                 element.SetAttribute("dataBytes", $"{messageType.fixedDataBytes}");
             }
             AppendTags(element, messageType.tags);
-            CreateFieldNodes(document, messageType.payloadType.fields, element);
+            CreateFieldNodes(document, messageType.payloadType?.fields ?? default, element);
             parentElement.AppendChild(element);
         }
 
