@@ -132,7 +132,7 @@ namespace Valvalix.HardwareAPI.Protocol
         /// <summary>
         /// payloadType is null for constructors that take only byte counts, so "-" is shown then.
         /// </summary>
-        public string ToString(string separator = "", System.Func<(string Key, object Value), string> formatter = null, string prefix = "", string suffix = "")
+        public string ToString(string separator = ", ", System.Func<(string Key, object Value), string> formatter = null, string prefix = "", string suffix = "")
             => PropertyListFormatter.Format(
                 separator,
                 formatter,

@@ -61,7 +61,7 @@ namespace Valvalix.HardwareAPI.Protocol
             this.tags = new List<string>(tags).AsReadOnly();
         }
 
-        public string ToString(string separator = "", System.Func<(string Key, object Value), string> formatter = null, string prefix = "", string suffix = "")
+        public string ToString(string separator = ", ", System.Func<(string Key, object Value), string> formatter = null, string prefix = "", string suffix = "")
             => PropertyListFormatter.Format(
                 separator,
                 formatter,
