@@ -22,7 +22,6 @@ namespace Valvalix.DeviceDashboard
         private AutoDetect m_AutoDetect;
 
         private object m_Mutex = new object();
-        private object m_ListMutex = new object();
         private HashSet<string> m_Active = new HashSet<string>();
         /// <summary>
         /// m_Known only grows, so a port stays known after it is unplugged. m_Listed holds only the
@@ -30,7 +29,6 @@ namespace Valvalix.DeviceDashboard
         /// </summary>
         private HashSet<string> m_Known = new HashSet<string>();
         private HashSet<string> m_Listed = new HashSet<string>();
-        private Dictionary<string, Task> m_Tasks = new Dictionary<string, Task>();
         private Dictionary<string, DeviceType> m_Type = new Dictionary<string, DeviceType>();
         private Dictionary<string, DeviceInfo> m_Info = new Dictionary<string, DeviceInfo>();
         private Dictionary<string, string> m_Name = new Dictionary<string, string>();
@@ -85,7 +83,7 @@ namespace Valvalix.DeviceDashboard
             {
                 if (m_Listed.Contains(portName))
                 {
-                    if (m_Tasks.ContainsKey(portName))
+                    if (m_Active.Contains(portName))
                     {
                         return (SerialPortStatus.Awaiting, null);
                     }
@@ -138,7 +136,7 @@ namespace Valvalix.DeviceDashboard
         {
             Debug.Log($"{endpoint}: {scanEvent.type} | {scanEvent.value}");
 
-            lock (m_ListMutex)
+            lock (m_Mutex)
             {
                 switch (scanEvent.type)
                 {

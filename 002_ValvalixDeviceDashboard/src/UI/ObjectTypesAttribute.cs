@@ -19,7 +19,7 @@ namespace Valvalix.DeviceDashboard.UI
             // Bad types are only logged and are still kept in the list.
             foreach (var badType in types.Where(t => !t.IsInterface && !typeof(UnityEngine.Object).IsAssignableFrom(t)))
             {
-                Debug.LogError($"An ObjectTypes attribute was defined using the type {badType.Name}, but" +
+                Debug.LogError($"An ObjectTypes attribute was defined using the type {badType.Name}, but " +
                                $"{badType.Name} is not a derived type of UnityEngine.Object and is not an interface.");
             }
             

@@ -1,0 +1,8 @@
+namespace Valvalix.DeviceDashboard
+{
+    public enum DeviceType
+    {
+        Controller,
+        Tool
+    }
+}

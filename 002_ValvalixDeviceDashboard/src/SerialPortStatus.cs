@@ -1,0 +1,11 @@
+namespace Valvalix.DeviceDashboard
+{
+    public enum SerialPortStatus
+    {
+        Unlisted,
+        Awaiting,
+        Excepted,
+        Accepted,
+        Rejected
+    }
+}
