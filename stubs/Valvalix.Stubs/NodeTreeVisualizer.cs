@@ -10,7 +10,6 @@ namespace Valvalix.Unity.NodeModel
 {
     public interface IDataProvider
     {
-        bool TryGetValue<TGroup, TValue>(int index, out TValue value);
     }
 
     public class NodeTreeContext
