@@ -8,7 +8,7 @@ namespace Valvalix.HardwareAPI.Transport
 {
     /// <summary>
     /// Reads TOOL_STATUS messages from the stream on a background task and raises
-    /// onReceiveHandleStatusPayload there. The reading ends on Dispose, at the end of the stream or
+    /// onReceiveHandleStatusPayload there. The reading ends on Dispose, at the end of the stream, when the port closes or
     /// on an IO failure. Layouts follow the protocol's ToolMessageTypeGenerator.
     /// </summary>
     public class AsyncHandleMessageBus : IDisposable
@@ -66,7 +66,7 @@ namespace Valvalix.HardwareAPI.Transport
                     });
                 }
             }
-            catch (Exception e) when (e is IOException || e is OperationCanceledException)
+            catch (Exception e) when (e is IOException || e is ObjectDisposedException || e is OperationCanceledException)
             {
             }
         }
