@@ -63,9 +63,8 @@ namespace Valvalix.HardwareAPI.Runtime
         private const int k_PollInterval = 250;
         private const int k_ReplyTimeout = 1000;
         /// <summary>
-        /// TOOL_STATUS bytes between the header and USER_DATA_LENGTH, and TOOL_INFO's payload length.
+        /// TOOL_INFO's payload length.
         /// </summary>
-        private const int k_StatusFieldsLength = 20;
         private const int k_ToolInfoLength = 6;
 
         private readonly CancellationTokenSource m_Cancel;
@@ -190,8 +189,8 @@ namespace Valvalix.HardwareAPI.Runtime
                 {
                     return true;
                 }
-                if (!Read(port, buffer, k_StatusFieldsLength + 1, deadline) ||
-                    !Read(port, buffer, buffer[k_StatusFieldsLength], deadline))
+                if (!Read(port, buffer, AsyncHandleMessageBus.k_StatusFieldsLength + 1, deadline) ||
+                    !Read(port, buffer, buffer[AsyncHandleMessageBus.k_StatusFieldsLength], deadline))
                 {
                     return false;
                 }

@@ -16,7 +16,7 @@ namespace Valvalix.HardwareAPI.Transport
         /// <summary>
         /// TOOL_STATUS bytes between the header and USER_DATA_LENGTH.
         /// </summary>
-        private const int k_StatusFieldsLength = 20;
+        internal const int k_StatusFieldsLength = 20;
 
         private readonly Stream m_Stream;
         private readonly CancellationTokenSource m_Cancel = new CancellationTokenSource();
