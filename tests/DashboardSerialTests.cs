@@ -243,5 +243,49 @@ namespace Valvalix.Tests
                 device.Dispose();
             }
         }
+
+        [Fact]
+        public void WirelessToolReceivesAgainWhenItsPortComesBack()
+        {
+            Clear();
+            var port = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
+            var devices = new List<(Device, CancellationTokenSource, Task)>();
+            void Plug()
+            {
+                var device = new Device(4662, 1, 0f, 0f, 0f, 1f);
+                var cancel = new CancellationTokenSource();
+                devices.Add((device, cancel, Task.Factory.StartNew(() => device.Run(cancel.Token), TaskCreationOptions.LongRunning)));
+                File.CreateSymbolicLink(port, device.path);
+            }
+            try
+            {
+                Plug();
+                var tool = Tool(port, 4662);
+                Assert.True(RunUntil(() => (int) Get(tool, "m_ReceiveCount") > 0));
+
+                var (first, cancel, run) = devices[0];
+                cancel.Cancel();
+                run.Wait(5000);
+                first.Dispose();
+                File.Delete(port);
+                // The tool loses the port and fails to open it again while it is not there.
+                Capture(true, text => RunUntil(() => text().Contains("No such file or directory")));
+
+                Plug();
+                var count = (int) Get(tool, "m_ReceiveCount");
+                Assert.True(RunUntil(() => (int) Get(tool, "m_ReceiveCount") > count));
+            }
+            finally
+            {
+                Clear();
+                File.Delete(port);
+                foreach (var (device, cancel, run) in devices)
+                {
+                    cancel.Cancel();
+                    run.Wait(5000);
+                    device.Dispose();
+                }
+            }
+        }
     }
 }

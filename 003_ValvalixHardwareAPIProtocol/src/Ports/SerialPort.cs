@@ -14,6 +14,22 @@ namespace Valvalix.IO.Ports
         {
         }
 
+        /// <summary>
+        /// Opens the port; one that is not there fails with the IOException that the OS gave, which
+        /// System.IO.Ports wraps in an UnauthorizedAccessException on this OS.
+        /// </summary>
+        public new void Open()
+        {
+            try
+            {
+                base.Open();
+            }
+            catch (UnauthorizedAccessException e) when (e.InnerException is IOException && !File.Exists(PortName))
+            {
+                throw e.InnerException;
+            }
+        }
+
         public static new string[] GetPortNames()
         {
             var extra = (Environment.GetEnvironmentVariable("VALVALIX_SERIAL_PORTS") ?? "")
