@@ -164,8 +164,11 @@ namespace Valvalix.Tests
                 new JsonProtocolDefinitionWriter().Write(protocol, stream);
             IProtocolDefinitionReader reader = xml ? new XmlProtocolDefinitionReader() : new JsonProtocolDefinitionReader();
             var read = reader.Read(new MemoryStream(stream.ToArray()));
+            // The same reader reads a second time as if new.
+            var again = reader.Read(new MemoryStream(stream.ToArray()));
 
             Assert.Equal(Dump(protocol, xml), Dump(read, xml));
+            Assert.Equal(Dump(protocol, xml), Dump(again, xml));
             Assert.Contains("pattern GROUP_A/GROUP_B/NESTED > GROUP_A/NESTED X", Dump(read, xml));
         }
 
@@ -192,6 +195,7 @@ namespace Valvalix.Tests
             var other = new MessageType("OTHER", first, s_None);
 
             Assert.Throws<InvalidOperationException>(() => builder.AddHostMessageType(request));
+            Assert.Empty(builder.GetProtocolDefinition().headerTypes);
             builder.AddHeaderType(first);
             builder.AddHeaderType(second);
             Assert.Throws<InvalidOperationException>(() => builder.AddHeaderType(new HeaderType("FIRST", 3, s_None)));
@@ -207,6 +211,15 @@ namespace Valvalix.Tests
             Assert.Throws<InvalidOperationException>(() => builder.AddUsagePattern(UsagePattern.SendOnly(request, s_None)));
             Assert.Throws<InvalidOperationException>(() => builder.AddUsagePattern(UsagePattern.IndeterminateSendReceive(null, new[] { reply, other }, s_None)));
             Assert.Single(builder.usagePatterns);
+            // An add after a definition was taken shows in the next one.
+            Assert.Equal(2, builder.GetProtocolDefinition().headerTypes.Count);
+
+            // Clear forgets every name and path, so the same entries go in again.
+            builder.Clear();
+            Assert.False(builder.TryGetHostMessageTypeForHeader(first, out _));
+            builder.AddHeaderType(first);
+            builder.AddHostMessageType(request);
+            Assert.Equal(new[] { request }, builder.GetProtocolDefinition().hostMessageTypes);
         }
 
         [Theory]

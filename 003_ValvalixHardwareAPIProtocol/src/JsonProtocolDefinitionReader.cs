@@ -247,6 +247,10 @@ namespace Valvalix.HardwareAPI.Protocol
 		public ProtocolDefinition Read(in Stream stream)
 		{
 			m_Builder.Clear();
+			m_Tags.Clear();
+			m_HeaderTypes.Clear();
+			m_RequestTypes.Clear();
+			m_ResponseTypes.Clear();
 
 			// Disposing the reader also closes the caller's stream.
 			using (var jsonReader = new JsonTextReader(new StreamReader(stream)))

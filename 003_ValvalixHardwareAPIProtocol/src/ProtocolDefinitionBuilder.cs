@@ -160,14 +160,17 @@ namespace Valvalix.HardwareAPI.Protocol
                 AddUnique(m_TagNamesTypes, (tag.name, tag.communicationType), tag, "Tag name/type already in use."),
                 AddUnique(m_Tags, tag, "Tag already defined.")
             );
+            SetDirty();
         }
 
         public void AddHeaderType(HeaderType headerType)
         {
             AddAtomic(
                 AddUnique(m_HeaderTypeNames, headerType.name, headerType, "Header name already in use."),
+                AddUnique(m_HeaderTypeCodes, headerType.code, headerType, "Header code already in use."),
                 AddUnique(m_HeaderTypes, headerType, "Header type already defined.")
             );
+            SetDirty();
         }
 
         public void AddPayloadType(PayloadType payloadType)
@@ -176,6 +179,7 @@ namespace Valvalix.HardwareAPI.Protocol
                 AddUnique(m_PayloadTypeNames, payloadType.name, payloadType, "Payload name already in use."),
                 AddUnique(m_PayloadTypes, payloadType, "Payload type already defined.")
             );
+            SetDirty();
         }
 
         /// <summary>
@@ -195,6 +199,7 @@ namespace Valvalix.HardwareAPI.Protocol
                 AddUnique(m_HostMessageNames, messageType.name, messageType, "Host message name already in use."),
                 AddUnique(m_HostMessageTypes, messageType, "Host message type already defined.")
             );
+            SetDirty();
         }
 
         /// <summary>
@@ -213,6 +218,7 @@ namespace Valvalix.HardwareAPI.Protocol
                 AddUnique(m_DeviceMessageNames, messageType.name, messageType, "Device message name already in use."),
                 AddUnique(m_DeviceMessageTypes, messageType, "Device message type already defined.")
             );
+            SetDirty();
         }
 
         /// <summary>
@@ -248,6 +254,7 @@ namespace Valvalix.HardwareAPI.Protocol
                     AddUnique(m_UsagePatternMessageTypes, usagePatternMessageType, usagePattern, "Host message header already in use for given tag set."),
                     AddUnique(m_UsagePatterns, usagePattern, "Usage pattern already defined.")
                 );
+                SetDirty();
             }
             else
             {
@@ -256,6 +263,11 @@ namespace Valvalix.HardwareAPI.Protocol
                 if (usagePattern.deviceMessageTypes.Count != 1)
                 {
                     throw new InvalidOperationException($"Receive-only usage patterns must define exactly one device message type, {usagePattern.deviceMessageTypes.Count} provided.");
+                }
+
+                if (!m_DeviceMessageTypes.Contains(usagePattern.deviceMessageTypes[0]))
+                {
+                    throw new InvalidOperationException("Device message type must be defined before its usage pattern.");
                 }
 
                 var usagePatternMessageType = (
@@ -267,6 +279,7 @@ namespace Valvalix.HardwareAPI.Protocol
                     AddUnique(m_UsagePatternMessageTypes, usagePatternMessageType, usagePattern, "Device message header already in use for given tag set."),
                     AddUnique(m_UsagePatterns, usagePattern, "Usage pattern already defined.")
                 );
+                SetDirty();
             }
         }
 
@@ -274,8 +287,8 @@ namespace Valvalix.HardwareAPI.Protocol
         private bool CheckDirty() => m_Protocol == null;
 
         /// <summary>
-        /// The definition is built once and cached; later calls return the same instance until
-        /// SetDirty clears it.
+        /// The definition is built once and cached; later calls return the same instance until an
+        /// add or Clear marks it dirty.
         /// </summary>
         public ProtocolDefinition GetProtocolDefinition()
         {
@@ -291,18 +304,27 @@ namespace Valvalix.HardwareAPI.Protocol
         }
 
         /// <summary>
-        /// Only the host and device message sets are emptied; their name and header-sequence maps,
-        /// tags, headers, payloads and usage patterns are kept.
+        /// Empties every map and set, so the builder can be filled again as if new.
         /// </summary>
         public void Clear()
         {
-            if (m_HostMessageTypes.Count > 0 || m_DeviceMessageTypes.Count > 0)
-            {
-                m_HostMessageTypes.Clear();
-                m_DeviceMessageTypes.Clear();
+            m_TagNamesTypes.Clear();
+            m_Tags.Clear();
+            m_HeaderTypeNames.Clear();
+            m_HeaderTypeCodes.Clear();
+            m_HeaderTypes.Clear();
+            m_PayloadTypeNames.Clear();
+            m_PayloadTypes.Clear();
+            m_HostMessageNames.Clear();
+            m_HostMessageHeaderTypes.Clear();
+            m_HostMessageTypes.Clear();
+            m_DeviceMessageNames.Clear();
+            m_DeviceMessageHeaderTypes.Clear();
+            m_DeviceMessageTypes.Clear();
+            m_UsagePatternMessageTypes.Clear();
+            m_UsagePatterns.Clear();
 
-                SetDirty();
-            }
+            SetDirty();
         }
     }
 }

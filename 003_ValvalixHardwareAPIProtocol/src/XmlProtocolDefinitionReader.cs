@@ -383,6 +383,11 @@ namespace Valvalix.HardwareAPI.Protocol
         public ProtocolDefinition Read(in Stream stream)
         {
             m_Builder.Clear();
+            m_Tags.Clear();
+            m_HeaderTypes.Clear();
+            m_PayloadTypes.Clear();
+            m_HostMessageTypes.Clear();
+            m_DeviceMessageTypes.Clear();
             var xmlDocument = new XmlDocument();
             // With no resolver, external entities and DTD references are not fetched; loading
             // reads only the given stream.
