@@ -181,6 +181,8 @@ namespace Valvalix.Tests
                 Assert.True(RunUntil(() => provider.Query(device.path).Item1 == SerialPortStatus.Awaiting));
                 run = Task.Factory.StartNew(() => device.Run(cancel.Token), TaskCreationOptions.LongRunning);
                 Assert.True(RunUntil(() => manager.devices.Count == 1 && manager.devices[device.path].isAttached));
+                // The clone's own tool, taken from the inactive prefab, is the one bound.
+                Assert.Single(manager.devices[device.path].GetComponentsInChildren<WirelessTool>());
 
                 var (status, details) = provider.Query(device.path);
                 Assert.Equal(SerialPortStatus.Accepted, status);

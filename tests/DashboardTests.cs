@@ -154,8 +154,12 @@ namespace Valvalix.Tests
             Clear();
             var group = Add<CanvasGroup>();
             Add<HapticOverlay>(("m_CanvasGroup", group), ("m_FadeSpeed", 2f));
+            // A second overlay, as from a reloaded scene, destroys itself and leaves its group alone.
+            var copy = Add<CanvasGroup>();
+            Add<HapticOverlay>(("m_CanvasGroup", copy));
             Engine.RunFrame();
             Assert.Equal(0f, group.alpha);
+            Assert.Equal(1f, copy.alpha);
             Assert.False(group.blocksRaycasts);
 
             Thread.Sleep(20);
@@ -218,6 +222,15 @@ namespace Valvalix.Tests
             first.transform.position = Vector3.zero;
             first.UpdateGraphics();
             Near(second.transform.position, follower.transform.position);
+
+            // A destroyed constraint is called back by neither its frame nor a repopulate.
+            var last = follower.transform.position;
+            UnityEngine.Object.Destroy(follower.gameObject);
+            second.transform.position = Vector3.one;
+            second.UpdateGraphics();
+            Populate(second);
+            second.UpdateGraphics();
+            Near(last, follower.transform.position);
         }
 
         [Fact]

@@ -13,7 +13,7 @@ namespace Valvalix.DeviceDashboard
     [AddComponentMenu("Valvalix/Haptic Overlay")]
     public class HapticOverlay : MonoBehaviour
     {
-        public HapticOverlay instance { get; set; }
+        public static HapticOverlay instance { get; set; }
 
         [SerializeField]
         CanvasGroup m_CanvasGroup;
@@ -36,8 +36,8 @@ namespace Valvalix.DeviceDashboard
         bool m_Persist;
 
         /// <summary>
-        /// instance is a per-object property, not a static, so every copy sees its own null and
-        /// none is ever destroyed here.
+        /// The first overlay becomes the shared instance; any later copy, such as one from a
+        /// reloaded scene, destroys itself.
         /// </summary>
         void Awake()
         {
@@ -51,6 +51,11 @@ namespace Valvalix.DeviceDashboard
             m_Alpha = m_Visible ? 1f : 0f;
         }
 
+        void OnDestroy()
+        {
+            if (instance == this) instance = null;
+        }
+
         public void Show() => m_Visible = true;
         public void Hide() => m_Visible = false;
 
@@ -59,7 +64,7 @@ namespace Valvalix.DeviceDashboard
             try
             {
                 // The legacy Input API throws when only the new Input System is enabled. The
-                // fallback then checks the H key directly, whatever m_Shortcut is set to.
+                // fallback then checks the same key through the new Input System.
                 if (Input.GetKeyDown(m_Shortcut))
                 {
                     m_Visible = !m_Visible;
@@ -67,7 +72,7 @@ namespace Valvalix.DeviceDashboard
             }
             catch (Exception)
             {
-                if (Keyboard.current.hKey.wasPressedThisFrame)
+                if (Enum.TryParse(m_Shortcut.ToString(), out Key key) && Keyboard.current[key].wasPressedThisFrame)
                 {
                     m_Visible = !m_Visible;
                 }

@@ -15,6 +15,7 @@ namespace Valvalix.DeviceDashboard
             if (set == null)
             {
                 Debug.LogError("Cannot apply a null set."); 
+                return;
             }
             
             var tags = GetComponentsInChildren<MaterialTag>();

@@ -21,13 +21,15 @@ namespace Valvalix.DeviceDashboard
         [SerializeField, ReadOnly]
         FrameComponent m_Binding;
 
+        UnityAction m_OnRepopulateContext;
+
         void Awake()
         {
             // A blank symbol never registers the listener, so the object never moves.
             if (!string.IsNullOrWhiteSpace(m_Symbol))
             {
                 m_Visualizer.onRepopulateContext.AddListener(
-                    () =>
+                    m_OnRepopulateContext = () =>
                     {
                         // Drops the old binding first so a repopulate never leaves a listener on a
                         // stale component.
@@ -50,6 +52,19 @@ namespace Valvalix.DeviceDashboard
                         }
                     }
                 );
+            }
+        }
+
+        /// <summary>
+        /// Drops both listeners, so neither the visualizer nor the frame calls back into a destroyed
+        /// constraint.
+        /// </summary>
+        void OnDestroy()
+        {
+            m_Visualizer.onRepopulateContext.RemoveListener(m_OnRepopulateContext);
+            if (m_Binding != null)
+            {
+                m_Binding.onUpdateGraphics.RemoveListener(UpdatePosition);
             }
         }
 

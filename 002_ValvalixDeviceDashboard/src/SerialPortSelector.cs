@@ -32,7 +32,7 @@ namespace Valvalix.DeviceDashboard
 
         /// <summary>
         /// Random per-instance suffix so that several selectors keep separate preferences. It is
-        /// serialized so it survives reloads.
+        /// made in the editor and serialized with the scene, so it is the same on every launch.
         /// </summary>
         [HideInInspector, SerializeField]
         private string m_PlayerPrefsInstanceKey = "";
@@ -85,6 +85,15 @@ namespace Valvalix.DeviceDashboard
         {
             // A missing key gives an empty preference, which matches no port.
             m_PreferredPortName = PlayerPrefs.GetString(GetCombinedPlayerPrefsKey(), string.Empty);
+        }
+
+        /// <summary>
+        /// The editor calls this when it loads or changes the component, so the key is saved with
+        /// the scene; a key made at run time is not saved and would be new on each launch.
+        /// </summary>
+        private void OnValidate()
+        {
+            TryInitialize();
         }
 
         protected void OnEnable()

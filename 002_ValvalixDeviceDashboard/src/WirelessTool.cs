@@ -80,7 +80,7 @@ namespace Valvalix.DeviceDashboard
         [Delayed]
         [Range(30, 10000)]
         [Tooltip("Status message receipt frequency.")]
-        private int m_FrameCounter = 1000;
+        private int m_FrameCounter = 0;
 
         private object m_FrameCounterMutex = new object();
 

@@ -20,7 +20,7 @@ namespace Valvalix.DeviceDashboard
                 var newDeviceGameObject = Object.Instantiate(devicePrefab, devicePrefab.transform.parent, false);
                 // The `??` only falls back when the lookup returns a true null; Unity's
                 // destroyed-object null is not caught by this operator.
-                var device = newDeviceGameObject.GetComponentInChildren<WirelessTool>() ?? newDeviceGameObject.AddComponent<WirelessTool>();
+                var device = newDeviceGameObject.GetComponentInChildren<WirelessTool>(true) ?? newDeviceGameObject.AddComponent<WirelessTool>();
                 device.Bind(address, packageInfo.Value.Item2.deviceId);
                 newDeviceGameObject.SetActive(true);
                 return device;

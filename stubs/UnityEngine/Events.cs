@@ -3,17 +3,19 @@ using System;
 
 namespace UnityEngine.Events
 {
+    public delegate void UnityAction();
+
     /// <summary>
     /// Listeners are added at run time, so Object.Instantiate does not copy them.
     /// </summary>
     [Serializable]
     public class UnityEvent
     {
-        private Action m_Calls;
+        private UnityAction m_Calls;
 
-        public void AddListener(Action call) => m_Calls += call;
+        public void AddListener(UnityAction call) => m_Calls += call;
 
-        public void RemoveListener(Action call) => m_Calls -= call;
+        public void RemoveListener(UnityAction call) => m_Calls -= call;
 
         public void Invoke() => m_Calls?.Invoke();
     }

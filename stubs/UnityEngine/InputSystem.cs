@@ -17,8 +17,6 @@ namespace UnityEngine.InputSystem
         public static Keyboard current { get; } = new Keyboard();
 
         public KeyControl this[Key key] => new KeyControl(key);
-
-        public KeyControl hKey => this[Key.H];
     }
 
     public class KeyControl

@@ -187,11 +187,11 @@ namespace UnityEngine
         }
 
         /// <summary>
-        /// Searches depth first, inactive objects included.
+        /// Searches depth first; inactive objects only when asked, as in Unity.
         /// </summary>
-        public T GetComponentInChildren<T>()
+        public T GetComponentInChildren<T>(bool includeInactive = false)
         {
-            var found = Collect(true, new List<T>());
+            var found = Collect(includeInactive, new List<T>());
             return found.Count > 0 ? found[0] : default;
         }
 
@@ -285,7 +285,7 @@ namespace UnityEngine
             return default;
         }
 
-        public T GetComponentInChildren<T>() => gameObject.GetComponentInChildren<T>();
+        public T GetComponentInChildren<T>(bool includeInactive = false) => gameObject.GetComponentInChildren<T>(includeInactive);
 
         /// <summary>
         /// Active objects only, as in Unity.
