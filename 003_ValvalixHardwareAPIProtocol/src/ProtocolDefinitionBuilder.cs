@@ -56,9 +56,10 @@ namespace Valvalix.HardwareAPI.Protocol
         /// <summary>
         /// Runs each check-and-add in order; on the first failure it undoes every earlier step in
         /// reverse and throws, so the builder's maps and sets never hold a partly registered entry.
-        /// The failing step itself added nothing, so it is not undone.
+        /// The failing step itself added nothing, so it is not undone. A full success marks the
+        /// cached definition dirty.
         /// </summary>
-        private static void AddAtomic(params (Func<bool> Operation, Action Disposal, string ErrorMessage)[] operations)
+        private void AddAtomic(params (Func<bool> Operation, Action Disposal, string ErrorMessage)[] operations)
         {
             for (int i = 0; i < operations.Length; ++i)
             {
@@ -74,6 +75,8 @@ namespace Valvalix.HardwareAPI.Protocol
                     throw new InvalidOperationException(op.ErrorMessage);
                 }
             }
+
+            SetDirty();
         }
 
         /// <summary>
@@ -160,7 +163,6 @@ namespace Valvalix.HardwareAPI.Protocol
                 AddUnique(m_TagNamesTypes, (tag.name, tag.communicationType), tag, "Tag name/type already in use."),
                 AddUnique(m_Tags, tag, "Tag already defined.")
             );
-            SetDirty();
         }
 
         public void AddHeaderType(HeaderType headerType)
@@ -170,7 +172,6 @@ namespace Valvalix.HardwareAPI.Protocol
                 AddUnique(m_HeaderTypeCodes, headerType.code, headerType, "Header code already in use."),
                 AddUnique(m_HeaderTypes, headerType, "Header type already defined.")
             );
-            SetDirty();
         }
 
         public void AddPayloadType(PayloadType payloadType)
@@ -179,7 +180,6 @@ namespace Valvalix.HardwareAPI.Protocol
                 AddUnique(m_PayloadTypeNames, payloadType.name, payloadType, "Payload name already in use."),
                 AddUnique(m_PayloadTypes, payloadType, "Payload type already defined.")
             );
-            SetDirty();
         }
 
         /// <summary>
@@ -199,7 +199,6 @@ namespace Valvalix.HardwareAPI.Protocol
                 AddUnique(m_HostMessageNames, messageType.name, messageType, "Host message name already in use."),
                 AddUnique(m_HostMessageTypes, messageType, "Host message type already defined.")
             );
-            SetDirty();
         }
 
         /// <summary>
@@ -218,7 +217,6 @@ namespace Valvalix.HardwareAPI.Protocol
                 AddUnique(m_DeviceMessageNames, messageType.name, messageType, "Device message name already in use."),
                 AddUnique(m_DeviceMessageTypes, messageType, "Device message type already defined.")
             );
-            SetDirty();
         }
 
         /// <summary>
@@ -254,7 +252,6 @@ namespace Valvalix.HardwareAPI.Protocol
                     AddUnique(m_UsagePatternMessageTypes, usagePatternMessageType, usagePattern, "Host message header already in use for given tag set."),
                     AddUnique(m_UsagePatterns, usagePattern, "Usage pattern already defined.")
                 );
-                SetDirty();
             }
             else
             {
@@ -279,7 +276,6 @@ namespace Valvalix.HardwareAPI.Protocol
                     AddUnique(m_UsagePatternMessageTypes, usagePatternMessageType, usagePattern, "Device message header already in use for given tag set."),
                     AddUnique(m_UsagePatterns, usagePattern, "Usage pattern already defined.")
                 );
-                SetDirty();
             }
         }
 
