@@ -164,9 +164,8 @@ namespace Valvalix.DeviceDashboard
                         Length2.Zero(LengthUnit.Meters)
                     );
 
-                // Holds a Vector2 despite its name; its x and y are mapped to the horizontal x and
-                // z axes below.
-                var endEffectorLocalPosition3 =
+                // Its x and y are mapped to the horizontal x and z axes below.
+                var endEffectorPlanarPosition =
                     endEffectorLocalPosition.value.AsVector2(LengthUnit.Meters);
 
                 m_ActiveJoint2.localPosition = new Vector3(
@@ -214,7 +213,7 @@ namespace Valvalix.DeviceDashboard
                 // The solved end effector is placed from its own expression; the cyan lines show
                 // how far it sits from the two link tips.
                 m_EndEffector.localPosition =
-                    new Vector3(endEffectorLocalPosition3.x, 0.0f, endEffectorLocalPosition3.y);
+                    new Vector3(endEffectorPlanarPosition.x, 0.0f, endEffectorPlanarPosition.y);
 
                 Debug.DrawLine(
                     m_ActiveJoint1.position,

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using Valvalix.HardwareAPI;
-using Valvalix.HardwareAPI.Internal;
 using Valvalix.HardwareAPI.Internal.Detection;
 using Valvalix.HardwareAPI.Runtime;
 using Valvalix.HardwareAPI.Transport;
@@ -174,8 +173,7 @@ namespace Valvalix.DeviceDashboard
                         break;
 
                     case ScanEventType.PacketReceived:
-                        var header = (HeaderCode) scanEvent.value;
-                        switch (header)
+                        switch ((HeaderCode) scanEvent.value)
                         {
                             // The packet header tells the device type. Other headers are ignored
                             // and leave any earlier type in place.
@@ -230,8 +228,7 @@ namespace Valvalix.DeviceDashboard
                 // Collect only those ports that are no longer being reported.
                 foreach (string portName in m_Listed)
                 {
-                    var index = Array.IndexOf(incoming, portName);
-                    if (index == -1)
+                    if (Array.IndexOf(incoming, portName) == -1)
                     {
                         m_Removals.Add(portName);
                         m_DelistedQueue.Enqueue(portName);
@@ -276,7 +273,7 @@ namespace Valvalix.DeviceDashboard
             // stopped.
             m_AutoDetect.Stop(() =>
             {
-                ((Disposable) m_AutoDetect).Dispose();
+                m_AutoDetect.Dispose();
             });
         }
     }

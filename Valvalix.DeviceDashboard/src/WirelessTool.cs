@@ -274,7 +274,7 @@ namespace Valvalix.DeviceDashboard
                                         switch (code)
                                         {
                                             case HeaderCode.HANDLE_STATE:
-                                                bus.SendHandleState(((HandleStatePayload)payload));
+                                                bus.SendHandleState((HandleStatePayload)payload);
                                                 break;
                                             default:
                                                 // An unknown header code is not an IOException, so
@@ -341,7 +341,7 @@ namespace Valvalix.DeviceDashboard
 
                 // The key is scoped by port name and device ID, so the same tool on another port
                 // keeps a separate calibration. Calibrate builds this same key and must match it.
-                var calibrationPrefsKey = PlayerPrefsUtility.Key(PlayerPrefsUtility.Scope("Valvalix", "WirelessTool", m_PortName, string.Format("{0}", m_DeviceID)), "calibration");
+                var calibrationPrefsKey = PlayerPrefsUtility.Key(PlayerPrefsUtility.Scope("Valvalix", "WirelessTool", m_PortName, m_DeviceID.ToString()), "calibration");
 
                 if (PlayerPrefs.HasKey(calibrationPrefsKey))
                 {
@@ -377,10 +377,10 @@ namespace Valvalix.DeviceDashboard
                         {
                             m_ReceiveCountMainThread = m_ReceiveCount;
             
-                            var elapsed = (System.DateTime.Now - m_StatusTimestamp.Value);
+                            var elapsed = System.DateTime.Now - m_StatusTimestamp.Value;
                             if (elapsed.TotalSeconds < 1.0)
                             {
-                                m_StatusTimestampMainThread = string.Format("just now");
+                                m_StatusTimestampMainThread = "just now";
                             }
                             else if (elapsed.TotalDays > 1.0)
                             {
@@ -399,11 +399,10 @@ namespace Valvalix.DeviceDashboard
                                 m_StatusTimestampMainThread = string.Format("{0:0.0} seconds ago", elapsed.TotalSeconds);
                             }
 
-                            var d = m_Quaternion;
                             // Swaps x and y and negates every component to map the device's axes
                             // into Unity's. Negating all four alone gives the same rotation, so
                             // the swap is the part that changes the frame.
-                            var newQuat = new Quaternion(-d.y, -d.x, -d.z, -d.w);
+                            var newQuat = new Quaternion(-m_Quaternion.y, -m_Quaternion.x, -m_Quaternion.z, -m_Quaternion.w);
 
                             if (m_CalibrateOrientation)
                             {
@@ -411,7 +410,7 @@ namespace Valvalix.DeviceDashboard
                                 // calibrating becomes identity. The request is kept until a status
                                 // has arrived.
                                 m_OrientationOffset = Quaternion.Inverse(newQuat);
-                                PlayerPrefs.SetString(PlayerPrefsUtility.Key(PlayerPrefsUtility.Scope("Valvalix", "WirelessTool", m_PortName, string.Format("{0}", m_DeviceID)), "calibration"), JsonUtility.ToJson(m_OrientationOffset));
+                                PlayerPrefs.SetString(PlayerPrefsUtility.Key(PlayerPrefsUtility.Scope("Valvalix", "WirelessTool", m_PortName, m_DeviceID.ToString()), "calibration"), JsonUtility.ToJson(m_OrientationOffset));
                                 m_CalibrateOrientation = false;
                             }
 

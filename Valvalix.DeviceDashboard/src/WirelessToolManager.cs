@@ -11,9 +11,9 @@ namespace Valvalix.DeviceDashboard
 
         public override WirelessTool CreateDevice(string address)
         {
-            var (status, packageInfo) = serialPortProvider.Query(address);
+            var (status, details) = serialPortProvider.Query(address);
 
-            if (packageInfo != null && packageInfo.Value.Item1 == DeviceType.Tool)
+            if (details != null && details.Value.type == DeviceType.Tool)
             {
                 // The clone is parented next to the prefab and activated only after Bind, so Start
                 // runs with the port and ID already set.
@@ -21,7 +21,7 @@ namespace Valvalix.DeviceDashboard
                 // The `??` only falls back when the lookup returns a true null; Unity's
                 // destroyed-object null is not caught by this operator.
                 var device = newDeviceGameObject.GetComponentInChildren<WirelessTool>(true) ?? newDeviceGameObject.AddComponent<WirelessTool>();
-                device.Bind(address, packageInfo.Value.Item2.deviceId);
+                device.Bind(address, details.Value.info.deviceId);
                 newDeviceGameObject.SetActive(true);
                 return device;
             }
