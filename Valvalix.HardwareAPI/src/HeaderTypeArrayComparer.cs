@@ -7,7 +7,7 @@ using System.Linq;
 namespace Valvalix.HardwareAPI.Protocol
 {
     /// <summary>
-    /// Class for compairing Header Types
+    /// Class for comparing Header Types
     /// Used for caching serialized messages
     /// </summary>
     internal class HeaderTypeArrayComparer : IEqualityComparer<HeaderType[]>
@@ -31,11 +31,7 @@ namespace Valvalix.HardwareAPI.Protocol
         /// <returns>Bool</returns>
         public bool Equals(HeaderType[] x, HeaderType[] y)
         {
-            var s2 = GetHeaderTypeString(x);
-
-            var s1 = GetHeaderTypeString(y);
-
-            return s2 == s1;
+            return GetHeaderTypeString(x) == GetHeaderTypeString(y);
         }
         /// <summary>
         /// Gets HeaderType string hash code

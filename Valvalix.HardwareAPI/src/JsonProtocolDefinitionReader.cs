@@ -140,10 +140,9 @@ namespace Valvalix.HardwareAPI.Protocol
 			List<MessageType> receiveMessageTypes = new();
 			if (usagePatternObject.ContainsKey("receives"))
 			{
-				foreach (JToken jToken in (IEnumerable<JToken>)usagePatternObject["receives"])
+				foreach (JToken jToken in usagePatternObject["receives"])
 				{
-					JArray headerTypeJArray = (JArray)jToken;
-					receiveMessageTypes.Add(GetMessageType(headerTypeJArray, m_ResponseTypes));
+					receiveMessageTypes.Add(GetMessageType((JArray)jToken, m_ResponseTypes));
 				}
 			}
 
@@ -269,15 +268,13 @@ namespace Valvalix.HardwareAPI.Protocol
 				{
 					// Sections are read in dependency order: headers before message types, which
 					// look headers up by name, and message types before usage patterns.
-					var jsonTag = (JObject)tag;
-					ReadTag(jsonTag, m_Builder.AddTag);
+					ReadTag((JObject)tag, m_Builder.AddTag);
 				}
 
 				// HeaderTypes
 				foreach (var headerType in headerTypes)
 				{
-					var jsonHeaderType = (JObject)headerType;
-					ReadHeaderType(jsonHeaderType, m_Builder.AddHeaderType);
+					ReadHeaderType((JObject)headerType, m_Builder.AddHeaderType);
 				}
 
 				// RequestTypes
@@ -288,7 +285,7 @@ namespace Valvalix.HardwareAPI.Protocol
 					{
 						m_RequestTypes.Add(m.GetFullHeaderTypeArray(), m);
 						m_Builder.AddHostMessageType(m);
-					}, null!);
+					}, null);
 				}
 
 				// ResponseTypes
@@ -296,7 +293,7 @@ namespace Valvalix.HardwareAPI.Protocol
 				{
 					m_ResponseTypes.Add(m.GetFullHeaderTypeArray(), m);
 					m_Builder.AddDeviceMessageType(m);
-				}, null!);
+				}, null);
 
 
 				// UsagePatterns
@@ -304,8 +301,7 @@ namespace Valvalix.HardwareAPI.Protocol
 				{
 					foreach (var usagePattern in usagePatterns)
 					{
-						var jsonUsagePattern = (JObject)usagePattern;
-						ReadUsagePattern(jsonUsagePattern, m_Builder.AddUsagePattern);
+						ReadUsagePattern((JObject)usagePattern, m_Builder.AddUsagePattern);
 					}
 				}
 

@@ -48,7 +48,7 @@ namespace Valvalix.HardwareAPI.Protocol
         private Dictionary<HeaderType[], MessageType> m_DeviceMessageHeaderTypes;
         private HashSet<MessageType> m_DeviceMessageTypes;
 
-        private Dictionary<(string Tags, MessageType responseType), UsagePattern> m_UsagePatternMessageTypes;
+        private Dictionary<(string Tags, MessageType MessageType), UsagePattern> m_UsagePatternMessageTypes;
         private HashSet<UsagePattern> m_UsagePatterns;
 
         private ProtocolDefinition m_Protocol;
@@ -89,14 +89,14 @@ namespace Valvalix.HardwareAPI.Protocol
         /// Dictionary.Add would throw on a duplicate key before rollback could run, so the key is
         /// checked first and false is returned instead.
         /// </summary>
-        private static (Func<bool>, Action, string) AddUnique<TKey, TValue>(Dictionary<TKey, TValue> set, TKey key, TValue value, string message)
+        private static (Func<bool>, Action, string) AddUnique<TKey, TValue>(Dictionary<TKey, TValue> dictionary, TKey key, TValue value, string message)
             => (() =>
             {
-                if (set.ContainsKey(key)) return false;
-                set.Add(key, value);
+                if (dictionary.ContainsKey(key)) return false;
+                dictionary.Add(key, value);
                 return true;
             },
-            () => set.Remove(key),
+            () => dictionary.Remove(key),
             message);
 
         public IEnumerable<HeaderType> headerTypes => m_HeaderTypes;
@@ -241,11 +241,9 @@ namespace Valvalix.HardwareAPI.Protocol
                     }
                 }
 
-                // The key's second element is named ResponseType but holds the host message type
-                // here.
                 var usagePatternMessageType = (
                     Tags: string.Join(",", usagePattern.tags),
-                    ResponseType: usagePattern.hostMessageType
+                    MessageType: usagePattern.hostMessageType
                 );
 
                 AddAtomic(
@@ -269,7 +267,7 @@ namespace Valvalix.HardwareAPI.Protocol
 
                 var usagePatternMessageType = (
                     Tags: string.Join(",", usagePattern.tags),
-                    ResponseType: usagePattern.deviceMessageTypes[0]
+                    MessageType: usagePattern.deviceMessageTypes[0]
                 );
 
                 AddAtomic(

@@ -11,7 +11,7 @@ namespace Valvalix.HardwareAPI.Protocol
     {
         private static readonly IReadOnlyList<string> s_Tags;
 
-        #region // IToolHandshakeHeaderTypeProvider
+        #region IToolHandshakeHeaderTypeProvider
 
         public HeaderType deviceWakeup { get; }
 

@@ -101,8 +101,7 @@ namespace Valvalix.HardwareAPI.Protocol
                 {
                     // Several receive paths are joined with ', ', which the reader splits on
                     // commas and trims.
-                    var str = string.Join(", ", usagePattern.deviceMessageTypes.Select(x => x.GetFullHeaderTypeString()));
-                    element.SetAttribute("receives", str);
+                    element.SetAttribute("receives", string.Join(", ", usagePattern.deviceMessageTypes.Select(x => x.GetFullHeaderTypeString())));
                 }
                 else
                 {
