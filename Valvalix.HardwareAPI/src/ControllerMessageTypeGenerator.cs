@@ -32,13 +32,13 @@ namespace Valvalix.HardwareAPI.Protocol
         /// </summary>
         private PayloadField[] GenerateMessageFields(Func<int, string> nameGenerator, MessageDataType messageDataType, int count)
         {
-            PayloadField[] payloadField = new PayloadField[count];
+            PayloadField[] payloadFields = new PayloadField[count];
             for (int i = 0; i < count; i++)
             {
                 string name = nameGenerator(i + 1);
-                payloadField[i] = new PayloadField(name, messageDataType);
+                payloadFields[i] = new PayloadField(name, messageDataType);
             }
-            return payloadField;
+            return payloadFields;
         }
 
         /// <summary>

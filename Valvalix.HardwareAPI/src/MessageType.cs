@@ -12,14 +12,14 @@ namespace Valvalix.HardwareAPI.Protocol
         /// </summary>
         private static int CountDataBytes(PayloadFieldCollection fields)
         {
-            int b = 0;
+            int byteCount = 0;
 
             for (int i = 0; i < fields.Count; ++i)
             {
-                b += (int) fields[i].type.ByteLength();
+                byteCount += (int) fields[i].type.ByteLength();
             }
 
-            return b;
+            return byteCount;
         }
 
         public MessageTypeGroup group { get; }
